@@ -55,9 +55,9 @@ public partial class MainWindow
             
             _rocket.StatusChanged += (_, s) => Dispatcher.Invoke(() => RocketStatus.Text = s.Message);
             _heart.StatusChanged += (_, s) => Dispatcher.Invoke(() => HeartStatus.Text = s.Message);
-            // The phone badge switches to its connected colours only in the Live state. Every
-            // other state shows the waiting badge.
-            _bridge.StatusChanged += (_, s) => Dispatcher.Invoke(() => { HeartStatus.Text = s.Message; if (s.State == ConnectionState.Live) { PhoneConnectionBadgeText.Text = "● Connected (" + (_bridge.ConnectedDevice ?? "Phone") + ")"; PhoneBadge.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(18, 56, 46)); PhoneConnectionBadgeText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(33, 215, 209)); } else { PhoneConnectionBadgeText.Text = "Waiting for phone"; PhoneBadge.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 49, 88)); PhoneConnectionBadgeText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(176, 182, 218)); } });
+            // The phone badge switches to its connected colours only in the Streaming state, which
+            // the bridge reports once a phone has paired. Every other state shows the waiting badge.
+            _bridge.StatusChanged += (_, s) => Dispatcher.Invoke(() => { HeartStatus.Text = s.Message; if (s.State == ConnectionState.Streaming) { PhoneConnectionBadgeText.Text = "● Connected (" + (_bridge.ConnectedDevice ?? "Phone") + ")"; PhoneBadge.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(18, 56, 46)); PhoneConnectionBadgeText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(33, 215, 209)); } else { PhoneConnectionBadgeText.Text = "Waiting for phone"; PhoneBadge.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(43, 49, 88)); PhoneConnectionBadgeText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(176, 182, 218)); } });
             _controller.StatusChanged += (_, s) => Dispatcher.Invoke(() => ControllerStatus.Text = s.Message);
             _rocket.EventReceived += Rocket_EventReceived;
             _heart.SampleReceived += Heart_SampleReceived;
@@ -112,7 +112,7 @@ public partial class MainWindow
             }
             else
             {
-                await FinalizeCurrentAsync(MatchOutcome.Abandoned);
+                await FinalizeCurrentAsync(MatchOutcome.Aborted);
             }
         }
         finally
@@ -171,10 +171,10 @@ public partial class MainWindow
         await _store.AppendGameEventAsync(item);
         if (item.EventType == "MatchEnded")
         {
-            // The outcome is read from the raw payload text. It is Victory only when the payload
+            // The outcome is read from the raw payload text. It is Win only when the payload
             // contains "WinnerTeamNum":0 exactly as written. Any other payload, including one
             // without that field or with different spacing, counts as Defeat.
-            var outcome = item.PayloadJson.Contains("\"WinnerTeamNum\":0") ? MatchOutcome.Victory : MatchOutcome.Defeat;
+            var outcome = item.PayloadJson.Contains("\"WinnerTeamNum\":0") ? MatchOutcome.Win : MatchOutcome.Defeat;
             await FinalizeCurrentAsync(outcome);
         }
     }

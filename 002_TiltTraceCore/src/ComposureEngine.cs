@@ -333,7 +333,7 @@ public sealed class ComposureEngine
         return prefix + body + qualifier;
     }
 
-    private static double Median(double[] values)
+    internal static double Median(double[] values)
     {
         if (values.Length == 0) return 0;
         var copy = (double[])values.Clone();

@@ -228,10 +228,10 @@ public sealed class ComposureEngineV2
             Score: (int)Math.Round(100 * Clamp(partScore), MidpointRounding.AwayFromZero),
             HeartRateDelta: hrDelta is null ? (double?)null : Math.Round(hrDelta.Value, 1),
             HandExcess: Math.Round(handExcess, 2),
-            TrackingLatency: tracking is null ? (double?)null : Math.Round(tracking.Value, 1),
+            ResetSeconds: tracking is null ? (double?)null : Math.Round(tracking.Value, 1),
             FollowThrough: follow,
             Dysfluency: Math.Round(dysfluency, 2),
-            HeartStability: stability is null ? (double?)null : Math.Round(stability.Value, 2));
+            AutonomicNarrowing: stability is null ? (double?)null : Math.Round(stability.Value, 2));
     }
 
     // ---- Components ----
@@ -254,7 +254,7 @@ public sealed class ComposureEngineV2
         return sum / (samples.Length - 1);
     }
 
-    static string FollowThrough(SessionData session, double t0)
+    internal static string FollowThrough(SessionData session, double t0)
     {
         // Follow-through looks at all session events, not just the scoring span, from just over 1
         // second to 60 seconds after the trigger. Checks run in priority order: a concession

@@ -49,7 +49,7 @@ public sealed class CompanionUdpHeartRateSource : IHeartRateSource
                 // Non-numeric "rr" entries are skipped rather than failing the packet; a missing
                 // or non-array "rr" gives an empty list.
                 var intervals = root.TryGetProperty("rr", out var rr) && rr.ValueKind == JsonValueKind.Array
-                    ? rr.EnumerateArray().Where(x => x.TryGetDouble(out _)).Select(x => x.GetDouble()).ToArray()
+                    ? rr.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Number && x.TryGetDouble(out _)).Select(x => x.GetDouble()).ToArray()
                     : Array.Empty<double>();
                 SetStatus(ConnectionState.Streaming, $"{bpm} BPM · local companion");
                 SampleReceived?.Invoke(this, new HeartRateSample(sessionId, clock.ElapsedSeconds, clock.MonotonicTimestampNs,

@@ -27,6 +27,6 @@ public static class CynezoActionContracts
         new(
             Target: target,
             Action: action,
-            Args: JsonSerializer.SerializeToElement(arguments, WindowsRelayProtocol.JsonOptions),
+            Arguments: JsonSerializer.SerializeToElement(arguments, WindowsRelayProtocol.JsonOptions),
             RequestId: requestId);
 }

@@ -62,7 +62,7 @@ public sealed class FixtureSessionLoader
                 WallClockUtc: clock.OriginUtc.AddSeconds(x.SessionElapsedSeconds),
                 Bpm: x.Bpm,
                 RrIntervalsMs: x.RrIntervalsMs ?? [],
-                Source: "SIMULATOR",
+                SourceType: "SIMULATOR",
                 SensorContact: x.SensorContact,
                 Quality: x.Quality)));
         }

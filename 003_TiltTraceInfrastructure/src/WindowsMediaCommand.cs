@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
-using FileLogger = TiltTrace.Core.FileLogger;
+using FileLogger = TiltTrace.Infrastructure.LocalDiagnostics;
 using TiltTrace.Core;
 
 namespace TiltTrace.Infrastructure;
