@@ -74,9 +74,10 @@ public sealed class BleHeartRateSource : IHeartRateSource, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            SetStatus(ConnectionState.Faulted, "BLE connection failed · use local companion or check pairing");
             await _log.WriteAsync("BLE", "BLE heart-rate connection failed.", ex);
             await StopAsync();
+            // Set after the teardown, whose own NotRunning status would otherwise hide the failure.
+            SetStatus(ConnectionState.Faulted, "BLE connection failed · use local companion or check pairing");
         }
     }
 

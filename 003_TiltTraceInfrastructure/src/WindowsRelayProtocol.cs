@@ -27,8 +27,10 @@ public static class WindowsRelayProtocol
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material))).ToLowerInvariant();
     }
 
+    // Formatted with the invariant culture, so sender and receiver build the same string whatever
+    // their regional settings.
     private static string CanonicalString(RelayEnvelope envelope) =>
-        $"{envelope.Version}|{envelope.Type}|{envelope.Id}|{envelope.Sequence}|{envelope.SentAtUtc}|{envelope.DeviceId}|{envelope.Payload.GetRawText()}";
+        FormattableString.Invariant($"{envelope.Version}|{envelope.Type}|{envelope.Id}|{envelope.Sequence}|{envelope.SentAtUtc}|{envelope.DeviceId}|{envelope.Payload.GetRawText()}");
 
     public static string Sign(string pairingCode, RelayEnvelope envelope)
     {

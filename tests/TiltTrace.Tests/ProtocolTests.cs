@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Globalization;
 using System.Text.Json;
 using TiltTrace.Core;
 using TiltTrace.Infrastructure;
@@ -24,6 +25,17 @@ public sealed class ProtocolTests
         Assert.Equal((CynezoActionContracts.TapRelayTarget, "media.playPause", "req-1"), (invoke.Target, invoke.Action, invoke.RequestId));
         Assert.Equal(2, invoke.Arguments.GetProperty("volumeStep").GetInt32());
         Assert.Equal(CynezoActionContracts.LastDoseTarget, CynezoActionContracts.LastDose("log", "req-2", new { }).Target);
+
+        // Signed under German regional settings, checked under US ones.
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            var german = WindowsRelayProtocol.Serialize(WindowsRelayProtocol.Create("123456", RelayMessageTypes.ActionInvoke, "pc", 9, payload));
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            Assert.True(WindowsRelayProtocol.Verify("123456", WindowsRelayProtocol.Deserialize(german)!));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
