@@ -329,7 +329,9 @@ public sealed class ComposureEngine
             ? " Confidence is low because only part of the session was captured, so treat this as provisional."
             : confidence < 0.7
                 ? " Confidence is moderate - some streams were missing or short."
-                : " Confidence is good: heart rate, controller input and match events were all captured.";
+                : factors.Any(f => f.Name == "Execution")
+                    ? " Confidence is good: heart rate, controller input and match events were all captured."
+                    : " Confidence is good: heart rate and controller input were captured, but no match events were scored.";
         return prefix + body + qualifier;
     }
 

@@ -43,9 +43,10 @@ public sealed class ComposureEngineV2
 
     ComposureProfile Calculate(SessionData session, double from, double to, bool live)
     {
-        // Drop implausible or zero-quality heart-rate samples.
-        var hr = session.HeartRateSamples.Where(x => x.Quality > 0 && x.Bpm >= 35 && x.Bpm <= 240).OrderBy(x => x.SessionElapsedSeconds).ToArray();
-        var controller = session.ControllerSamples.OrderBy(x => x.SessionElapsedSeconds).ToArray();
+        // Drop implausible or zero-quality heart-rate samples. Heart and hands are read over the
+        // scored span only, so a live readout's baselines and steadiness come from its window.
+        var hr = session.HeartRateSamples.Where(x => x.Quality > 0 && x.Bpm >= 35 && x.Bpm <= 240 && x.SessionElapsedSeconds >= from && x.SessionElapsedSeconds <= to).OrderBy(x => x.SessionElapsedSeconds).ToArray();
+        var controller = session.ControllerSamples.Where(x => x.SessionElapsedSeconds >= from && x.SessionElapsedSeconds <= to).OrderBy(x => x.SessionElapsedSeconds).ToArray();
         // Live moments: an early crash-bonk in a 30-minute match is NOT currently under pressure, so a dirty
         // blip from 27 minutes ago must not be able to tip the "under pressure right now" verdict.
         var events = session.GameEvents.Where(x => x.SessionElapsedSeconds >= from && x.SessionElapsedSeconds <= to)

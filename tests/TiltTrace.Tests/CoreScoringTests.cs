@@ -102,6 +102,14 @@ public sealed class CoreScoringTests
         Assert.True(profile.Confidence <= 0.45);
         Assert.Contains("Nothing in this span put you under pressure", profile.Explanation);
         Assert.Equal("Ice", profile.Archetype);
+
+        // Late in a long match the live read sees only its window: a racing first half does not
+        // pull down a calm last two minutes.
+        var longMatch = new SessionData();
+        for (var t = 0; t <= 1800; t++) longMatch.HeartRateSamples.Add(Hr(longMatch.SessionId, t, t < 900 ? 150 : 70));
+        var live = new ComposureEngineV2().CalculateLive(longMatch, 1800);
+        Assert.Equal(100, live.Score);
+        Assert.Contains("averaged 70 BPM", live.Factors.Single().Detail);
     }
 
     [Fact]
