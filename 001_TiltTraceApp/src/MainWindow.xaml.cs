@@ -115,6 +115,15 @@ public partial class MainWindow
                 await FinalizeCurrentAsync(MatchOutcome.Aborted);
             }
         }
+        catch (Exception ex)
+        {
+            // An async void handler cannot pass the error on, so a start that failed is undone
+            // here: nothing is recorded without its stored session row.
+            _recording = false;
+            DemoButton.IsEnabled = true;
+            FooterStatus.Text = "Session could not start · see local diagnostics";
+            await _log.WriteAsync("Session", "Session start failed.", ex);
+        }
         finally
         {
             StartButton.IsEnabled = true;
@@ -171,10 +180,10 @@ public partial class MainWindow
         await _store.AppendGameEventAsync(item);
         if (item.EventType == "MatchEnded")
         {
-            // The outcome is read from the raw payload text. It is Win only when the payload
-            // contains "WinnerTeamNum":0 exactly as written. Any other payload, including one
-            // without that field or with different spacing, counts as Defeat.
-            var outcome = item.PayloadJson.Contains("\"WinnerTeamNum\":0") ? MatchOutcome.Win : MatchOutcome.Defeat;
+            // The outcome is read from the session's own score, which counts goals by the local
+            // player's team; a level score is a Draw.
+            var outcome = _session.FinalScoreLocal > _session.FinalScoreOpponent ? MatchOutcome.Win
+                : _session.FinalScoreLocal < _session.FinalScoreOpponent ? MatchOutcome.Defeat : MatchOutcome.Draw;
             await FinalizeCurrentAsync(outcome);
         }
     }

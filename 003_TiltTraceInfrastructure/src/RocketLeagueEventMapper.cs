@@ -8,10 +8,11 @@ public sealed record RawGameMessage(string Name, JsonElement Data, double Elapse
 
 /// <summary>
 /// Turns Rocket League Stats API messages into the match events the rest of TiltTrace reads, and
-/// everything else (ticks, ball hits, clock updates) into null. The local side is team 0. The local
-/// player is the one named playerName, else the one whose Shortcut is playerId, and given neither,
-/// the player that UpdateState's Game.Target names. One mapper serves one match feed: it remembers
-/// the game clock, the overtime flag and the target between messages.
+/// everything else (ticks, ball hits, clock updates) into null. The local side is the local player's
+/// team in UpdateState's Players, and team 0 until that is known. The local player is the one named
+/// playerName, else the one whose Shortcut is playerId, and given neither, the player that
+/// UpdateState's Game.Target names. One mapper serves one match feed: it remembers the game clock,
+/// the overtime flag, the target and the local team between messages.
 /// </summary>
 public sealed class RocketLeagueEventMapper
 {
@@ -19,6 +20,7 @@ public sealed class RocketLeagueEventMapper
     private readonly string? _playerName;
     private readonly int? _playerId;
     private string? _targetName;
+    private int _localTeam = LocalTeam;
     private string _matchGuid = "";
     private int? _gameTime;
     private bool _overtime;
@@ -40,12 +42,15 @@ public sealed class RocketLeagueEventMapper
             case "UpdateState" when data.TryGetProperty("Game", out var game) && game.ValueKind == JsonValueKind.Object:
                 if (game.TryGetProperty("bHasTarget", out var hasTarget) && hasTarget.ValueKind == JsonValueKind.True)
                     _targetName = Player(game, "Target")?.Name;
+                if (data.TryGetProperty("Players", out var players) && players.ValueKind == JsonValueKind.Array)
+                    foreach (var entry in players.EnumerateArray())
+                        if (Player(entry) is { Team: { } team } player && IsLocal(player)) _localTeam = team;
                 return UpdateClock(game, data, sessionId, clock);
             case "ClockUpdatedSeconds":
                 return UpdateClock(data, data, sessionId, clock);
             case "GoalScored":
                 var scorer = Player(data, "Scorer");
-                var type = scorer?.Team != LocalTeam ? "GoalConceded" : _overtimeBegun ? "OvertimeGoal" : "GoalScored";
+                var type = scorer?.Team != _localTeam ? "GoalConceded" : _overtimeBegun ? "OvertimeGoal" : "GoalScored";
                 return Create(type, scorer, null, data, sessionId, clock);
             case "StatfeedEvent":
                 var actor = Player(data, "MainTarget");
@@ -85,12 +90,15 @@ public sealed class RocketLeagueEventMapper
     private GameEvent Create(string type, PlayerRef? actor, PlayerRef? target, JsonElement data, Guid sessionId, ISessionClock clock) =>
         new(Guid.NewGuid(), sessionId, type, clock.ElapsedSeconds, clock.MonotonicTimestampNs, clock.OriginUtc.AddSeconds(clock.ElapsedSeconds),
             _matchGuid, _gameTime, _overtime, actor?.Name, actor?.Team, target?.Name, target?.Team,
-            // Serializing the element writes it compact, e.g. {"WinnerTeamNum":0}, which MainWindow matches on.
+            // Serializing the element writes it compact, e.g. {"WinnerTeamNum":0}.
             JsonSerializer.Serialize(data));
 
-    private static PlayerRef? Player(JsonElement parent, string property)
+    private static PlayerRef? Player(JsonElement parent, string property) =>
+        parent.TryGetProperty(property, out var node) ? Player(node) : null;
+
+    private static PlayerRef? Player(JsonElement node)
     {
-        if (!parent.TryGetProperty(property, out var node) || node.ValueKind != JsonValueKind.Object) return null;
+        if (node.ValueKind != JsonValueKind.Object) return null;
         return new PlayerRef(
             node.TryGetProperty("Name", out var name) ? name.GetString() : null,
             node.TryGetProperty("Shortcut", out var shortcut) && shortcut.TryGetInt32(out var s) ? s : null,

@@ -49,6 +49,13 @@ public sealed class RocketLeagueTests
         Assert.Equal(("OvertimeGoal", true, 5), (overtimeGoal.EventType, overtimeGoal.IsOvertime, overtimeGoal.GameTimeSeconds));
         var ended = mapper.Map(Message("MatchEnded", """{ "MatchGuid": "m1", "WinnerTeamNum": 0 }"""), session, clock)!;
         Assert.Equal("""{"MatchGuid":"m1","WinnerTeamNum":0}""", ended.PayloadJson);
+
+        // On the second team, the roster makes team 1 the local side.
+        var orange = new RocketLeagueEventMapper();
+        const string MeOrange = """{"Name":"Me","Shortcut":1,"TeamNum":1}""";
+        orange.Map(Message("UpdateState", $$$"""{"Players":[{{{MeOrange}}}],"Game":{"bHasTarget":true,"Target":{{{MeOrange}}}}}"""), session, clock);
+        Assert.Equal("GoalScored", orange.Map(Message("GoalScored", $$"""{"Scorer":{{MeOrange}}}"""), session, clock)!.EventType);
+        Assert.Equal("GoalConceded", orange.Map(Message("GoalScored", """{"Scorer":{"Name":"Rival","TeamNum":0}}"""), session, clock)!.EventType);
     }
 
     [Fact]
