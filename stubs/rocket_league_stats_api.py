@@ -4,7 +4,7 @@
 It is not the game: it listens on 127.0.0.1 and, to each client that connects, sends a recorded
 match as Stats API messages, {"Event": name, "Data": {...}} back to back with no delimiter, paced
 by each entry's SimulatedElapsedSec divided by the speed-up factor. The match file is in the demo
-fixtures' format; by default the bundled 001_TiltTraceApp/fixtures/rl_match_telemetry.json.
+fixtures' format; by default the bundled TiltTrace.App/fixtures/rl_match_telemetry.json.
 
 Usage: python3 stubs/rocket_league_stats_api.py [--port 49123] [--speed 10] [--file MATCH.json]
 """
@@ -14,7 +14,7 @@ import os
 import socketserver
 import time
 
-DEFAULT_FILE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "001_TiltTraceApp", "fixtures", "rl_match_telemetry.json")
+DEFAULT_FILE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "TiltTrace.App", "fixtures", "rl_match_telemetry.json")
 
 
 def main():
