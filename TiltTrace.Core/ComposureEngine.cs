@@ -109,10 +109,10 @@ public sealed class ComposureEngine
             if (negative.Length > 0)
             {
                 // Halving in 60 s or more scores 0. Averaging 15 s scores 0.75.
-                var worst = 1 - Clamp(negative.Average(x => x.RecoveryHalfLifeSeconds) / 60);
+                var recovery = 1 - Clamp(negative.Average(x => x.RecoveryHalfLifeSeconds) / 60);
                 recoveryFactor = 0.14;
                 totalWeight += recoveryFactor;
-                factors.Add(new ComposureFactor("Recovery", worst, recoveryFactor, $"Heart rate fell back halfway in {negative.Average(x => x.RecoveryHalfLifeSeconds):0}s on average after conceding."));
+                factors.Add(new ComposureFactor("Recovery", recovery, recoveryFactor, $"Heart rate fell back halfway in {negative.Average(x => x.RecoveryHalfLifeSeconds):0}s on average after conceding."));
             }
         }
 
@@ -126,32 +126,32 @@ public sealed class ComposureEngine
             // scored span. A live window that lies inside that minute is therefore compared
             // largely against itself.
             var openingTrace = session.ControllerSamples.Where(x => x.SessionElapsedSeconds <= 60).ToArray();
-            var openSmooth = openingTrace.Length == 0 ? 0.0 : openingTrace.Average(x => x.StickDeflectionVelocity);
-            var openFrantic = openingTrace.Length == 0 ? 0.0 : openingTrace.Average(x => x.TriggerActuationVelocity);
-            var smooth = controller.Average(x => x.StickDeflectionVelocity);
-            var frantic = controller.Average(x => x.TriggerActuationVelocity);
+            var openingStickSpeed = openingTrace.Length == 0 ? 0.0 : openingTrace.Average(x => x.StickDeflectionVelocity);
+            var openingTriggerSpeed = openingTrace.Length == 0 ? 0.0 : openingTrace.Average(x => x.TriggerActuationVelocity);
+            var stickSpeed = controller.Average(x => x.StickDeflectionVelocity);
+            var triggerSpeed = controller.Average(x => x.TriggerActuationVelocity);
 
             // Each channel is compared within its own baseline, then combined stick-weighted. A channel
             // without a usable opening baseline (fewer than 10 opening samples or no movement) is left out
             // rather than compared against zero.
-            var hasStick = openingTrace.Length >= 10 && openSmooth > 0;
-            var hasTrigger = openingTrace.Length >= 10 && openFrantic > 0;
+            var hasStick = openingTrace.Length >= 10 && openingStickSpeed > 0;
+            var hasTrigger = openingTrace.Length >= 10 && openingTriggerSpeed > 0;
             if (hasStick || hasTrigger)
             {
-                var stickTime = hasStick ? Clamp((smooth - openSmooth) / openSmooth) : 0.0;
-                var triggerTime = hasTrigger ? Clamp((frantic - openFrantic) / openFrantic) : 0.0;
-                var eachWeight = hasStick ? 0.6 : 0.0;
-                var trigWeight = hasTrigger ? 0.4 : 0.0;
+                var stickIncrease = hasStick ? Clamp((stickSpeed - openingStickSpeed) / openingStickSpeed) : 0.0;
+                var triggerIncrease = hasTrigger ? Clamp((triggerSpeed - openingTriggerSpeed) / openingTriggerSpeed) : 0.0;
+                var stickWeight = hasStick ? 0.6 : 0.0;
+                var triggerWeight = hasTrigger ? 0.4 : 0.0;
                 // Weighted mean of the channels that have a baseline: with both, stick 0.6 and
                 // trigger 0.4; with one, that channel alone (e.g. stick +50%, trigger +100% gives
                 // 0.5*0.6 + 1.0*0.4 = 0.7). Each channel is already clamped, so a slowdown counts
                 // as 0, not a bonus.
-                var sawIncrease = (stickTime * eachWeight + triggerTime * trigWeight) / (eachWeight + trigWeight);
-                var value = 1 - Clamp(sawIncrease);
+                var increase = (stickIncrease * stickWeight + triggerIncrease * triggerWeight) / (stickWeight + triggerWeight);
+                var value = 1 - Clamp(increase);
                 // One channel alone carries less weight than both together, so a single-channel
                 // reading moves the blended score less.
                 inputFactor = hasStick && hasTrigger ? 0.18 : 0.11;
-                var inputDetail = sawIncrease > 0.35
+                var inputDetail = increase > 0.35
                     ? "Stick and trigger inputs got noticeably more frantic than your opening minute."
                     : "Stick and trigger inputs stayed close to your settled baseline.";
                 totalWeight += inputFactor;
@@ -163,7 +163,7 @@ public sealed class ComposureEngine
             var buttonBuckets = ControllerAggregator.Aggregate(controller);
             var meanButtons = buttonBuckets.Count == 0 ? 0.0 : buttonBuckets.Average(b => b.ButtonPressesCount);
             var openingButtons = openingTrace.Length == 0
-                ? System.Array.Empty<ControllerSecondBucket>()
+                ? Array.Empty<ControllerSecondBucket>()
                 : ControllerAggregator.Aggregate(openingTrace);
             var openingMeanButtons = openingButtons.Count == 0 ? 0.0 : openingButtons.Average(b => b.ButtonPressesCount);
             if (openingMeanButtons > 0)
@@ -233,7 +233,7 @@ public sealed class ComposureEngine
     {
         var threshold = baseline + 2 * sigma;
         // With baseline 70 and sigma 4, a spike starts at 78 BPM and rearms below 76 BPM.
-        var search = sigma / 2;
+        var rearmMargin = sigma / 2;
         var count = 0;
         var armed = false;
         foreach (var sample in hr)
@@ -245,7 +245,7 @@ public sealed class ComposureEngine
                 // the line does not add spikes.
                 if (!armed) { count++; armed = true; }
             }
-            else if (sample.Bpm < threshold - search)
+            else if (sample.Bpm < threshold - rearmMargin)
             {
                 armed = false;
             }
