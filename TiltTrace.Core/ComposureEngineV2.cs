@@ -128,7 +128,7 @@ public sealed class ComposureEngineV2
             archetype,
             archetypeText,
             Math.Round(correlation, 2),
-            scored.Any(m => m.ResetSeconds != null) ? Math.Round(meanReset, 1) : (double?)null,
+            scored.Any(m => m.ResetSeconds != null) ? Math.Round(meanReset, 1) : null,
             streak,
             scored,
             worst,
@@ -165,12 +165,12 @@ public sealed class ComposureEngineV2
         // gives 1.5. With a zero or negative base the excess is 0 rather than a division by zero.
         var handExcess = baseV <= 0 ? 0 : Math.Max(0, (peakV - baseV) / baseV);
 
-        var dyssPre = NormalizedJerk(pre_hands);
-        var dyssPost = NormalizedJerk(post_hands);
+        var jerkBefore = NormalizedJerk(pre_hands);
+        var jerkAfter = NormalizedJerk(post_hands);
         // The 0.01 floor keeps a perfectly smooth pre-window from dividing by zero; the clamp then
         // caps dysfluency at 1.
-        var dpsBaseline = Math.Max(dyssPre, 0.01);
-        var dysfluency = Clamp((dyssPost - dpsBaseline) / dpsBaseline);
+        var jerkBaseline = Math.Max(jerkBefore, 0.01);
+        var dysfluency = Clamp((jerkAfter - jerkBaseline) / jerkBaseline);
 
         // --- Heart ---
         double? hrDelta = null, stability = null;
@@ -209,7 +209,7 @@ public sealed class ComposureEngineV2
 
         // Stability is used when available; otherwise a rise of 22 BPM or more gives 0. Example:
         // +11 BPM gives 0.5.
-        double? heartPart = stability ?? (hrDelta is null ? (double?)null : 1 - Clamp(hrDelta.Value / 22));
+        double? heartPart = stability ?? (hrDelta is null ? null : 1 - Clamp(hrDelta.Value / 22));
         double trackingPart = tracking is null ? 0.15 : 1 - Clamp(tracking.Value / ResponseWindow);
 
         // Any outcome other than these three, which in practice means "conceded", scores 0.1.
@@ -227,12 +227,12 @@ public sealed class ComposureEngineV2
             ElapsedSeconds: t0,
             Severity: severity,
             Score: (int)Math.Round(100 * Clamp(partScore), MidpointRounding.AwayFromZero),
-            HeartRateDelta: hrDelta is null ? (double?)null : Math.Round(hrDelta.Value, 1),
+            HeartRateDelta: hrDelta is null ? null : Math.Round(hrDelta.Value, 1),
             HandExcess: Math.Round(handExcess, 2),
-            ResetSeconds: tracking is null ? (double?)null : Math.Round(tracking.Value, 1),
+            ResetSeconds: tracking is null ? null : Math.Round(tracking.Value, 1),
             FollowThrough: follow,
             Dysfluency: Math.Round(dysfluency, 2),
-            AutonomicNarrowing: stability is null ? (double?)null : Math.Round(stability.Value, 2));
+            AutonomicNarrowing: stability is null ? null : Math.Round(stability.Value, 2));
     }
 
     // ---- Components ----
@@ -278,8 +278,8 @@ public sealed class ComposureEngineV2
 
         // Averages dysfluency over moments that showed any roughness or excess. If there are none,
         // it falls back to how far the mean stick speed sits above its quiet level.
-        var wasted = moments.Where(m => m.Dysfluency > 0 || m.HandExcess > 0).Select(m => m.Dysfluency).ToArray();
-        var excess = wasted.Length > 0 ? wasted.Average() : (hasHands && handBaseline > 0 ? Math.Max(0, controller.Average(x => x.StickDeflectionVelocity - handBaseline) / handBaseline) : 0);
+        var dysfluencies = moments.Where(m => m.Dysfluency > 0 || m.HandExcess > 0).Select(m => m.Dysfluency).ToArray();
+        var excess = dysfluencies.Length > 0 ? dysfluencies.Average() : (hasHands && handBaseline > 0 ? Math.Max(0, controller.Average(x => x.StickDeflectionVelocity - handBaseline) / handBaseline) : 0);
         var stillHands = excess < 0.35;
 
         if (!hasHr)
@@ -287,9 +287,9 @@ public sealed class ComposureEngineV2
                 ? ("Steady Hands", "Your inputs held their shape all match. Connect a heart-rate sensor to find out whether your body agreed.", 0)
                 : ("Wired", "Your inputs got noticeably rougher under pressure. Connect a heart-rate sensor to see whether that was stress or just pace.", 0);
 
-        // The heart rate counts as raised when the session mean is at least PreWindow (12) above
-        // the quiet level; that shared constant is the BPM threshold here.
-        var hrRose = hr.Average(x => x.Bpm) - hrBaseline >= PreWindow;
+        // The heart rate counts as raised when the span's mean is at least 12 BPM above the quiet
+        // level.
+        var hrRose = hr.Average(x => x.Bpm) - hrBaseline >= 12;
         var corr = Correlation(hr, controller, hrBaseline, handBaseline);
 
         if (!hrRose && stillHands) return ("Ice", "Calm body, smooth hands. Nothing in this match moved you.", corr);
