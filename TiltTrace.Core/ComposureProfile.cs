@@ -1,9 +1,9 @@
 namespace TiltTrace.Core;
 
 /// <summary>
-/// One counter-trigger pressure moment: the instant pressure rose, what the body showed
-/// in the seconds after (action coupling / reactive hand control / dysfluency loop /
-/// autonomic narrowing), and when control returned.
+/// One pressure moment: the match event that raised the pressure, how hands and heart
+/// reacted in the seconds after it (stick excess, stick roughness, heart-rate rise and
+/// narrowing), and when control returned.
 /// </summary>
 public sealed record PressureMoment(
     string TriggerType,
@@ -14,8 +14,8 @@ public sealed record PressureMoment(
     double HandExcess,
     double? ResetSeconds,
     string FollowThrough,
-    // Optional so existing construction sites are unaffected: how much the speech loop
-    // stuttered in response to counter-pressure, and how much the system was narrowing.
+    // Optional so existing construction sites are unaffected: how much rougher the stick
+    // got after the trigger (0–1), and how much the beat-to-beat heart-rate change narrowed.
     double Dysfluency = 0.0,
     double? AutonomicNarrowing = null)
 {
@@ -24,21 +24,20 @@ public sealed record PressureMoment(
 }
 
 /// <summary>
-/// Composure derived from the Functional Status Domain: how detectable loss of
-/// action coupling, fluent speech regulation, autonomic steadiness, and regulatory
-/// follow-through remained under counter-trigger pressure during the review window.
+/// Composure over a span of a match: how steady the hands and heart stayed, and how
+/// the play followed through, in the pressure moments of that span.
 /// Score 0–100, with a derived pressure archetype (how the body goes wrong under
 /// pressure) and the specific moments it was felt.
 /// </summary>
 public sealed record ComposureProfile(
     int Score,
-    // Steady | Mostly composed | Mixed | Pressure-prone.
+    // Cracked | Dialled in | Holding | Slipping | Cooked.
     string Band,
     double Confidence,
     // ── Pressure archetype: how this athlete's body goes wrong under pressure ──
     string Archetype,
     string ArchetypeBlurb,
-    // 0–1, how strongly hand-signal control exceeds voice stability.
+    // -1 to 1, how closely heart rate and stick speed moved together (0 when it could not be measured).
     double Decoupling,
     double? ResetSpeedSeconds,
     int LongestComposedStreak,
@@ -54,6 +53,6 @@ public sealed record ComposureProfile(
     /// <summary>Below the standard evidence floor the composure number is withheld.</summary>
     public bool IsIndeterminate => Confidence < 0.20;
 
-    /// <summary>The flat ScoreResult form consumers (and the domain model) understand.</summary>
+    /// <summary>The flat ComposureScore form that the other consumers read.</summary>
     public ComposureScore ToScore() => new(Score, Confidence, Band, Explanation, Factors, AlgorithmVersion);
 }
