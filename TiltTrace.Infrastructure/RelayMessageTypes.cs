@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using QRCoder;
-using TiltTrace.Core;
-
 namespace TiltTrace.Infrastructure;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using SkiaSharp;
-using TiltTrace.Core;
-
 namespace TiltTrace.Infrastructure;
 
 /// <summary>

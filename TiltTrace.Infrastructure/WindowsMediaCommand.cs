@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
-using System.Text.Json;
-using FileLogger = TiltTrace.Infrastructure.LocalDiagnostics;
-using TiltTrace.Core;
-
 namespace TiltTrace.Infrastructure;
 
 /// <summary>
