@@ -43,7 +43,7 @@ public static class HeartRateMeasurementParser
             {
                 int raw = data[offset] | (data[offset + 1] << 8);
                 // R-R values arrive in 1/1024 s units; 1000/1024 converts to ms, so raw 1024
-                // becomes 1000.0 and raw 800 becomes 781.3.
+                // becomes 1000.0 and raw 800 becomes 781.2.
                 rr.Add(Math.Round(raw * (1000.0 / 1024.0), 1));
             }
         // Bit 2 says contact is supported; only then does bit 1 report contact, otherwise null.

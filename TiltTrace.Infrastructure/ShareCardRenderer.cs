@@ -46,7 +46,7 @@ public sealed class ShareCardRenderer
         // Only the pixel size is passed to Draw, so orientation is recovered here; 1200x675 is
         // landscape and 1080x1920 is vertical.
         var landscape = width > height;
-        var margin = landscape ? 72f : 72f;
+        var margin = 72f;
 
         using var background = new SKPaint { Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(width, height), [SKColor.Parse("#070916"), SKColor.Parse("#11142B"), SKColor.Parse("#071B24")], null, SKShaderTileMode.Clamp) };
         canvas.DrawRect(0, 0, width, height, background);

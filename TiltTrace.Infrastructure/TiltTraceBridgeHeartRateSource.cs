@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json;
 using TiltTrace.Core;
 
@@ -74,7 +75,7 @@ public sealed class TiltTraceBridgeHeartRateSource : IHeartRateSource, IAsyncDis
     public event EventHandler<AdapterStatus>? StatusChanged;
     public event EventHandler<HeartRateSample>? SampleReceived;
 
-    public TiltTraceBridgeHeartRateSource(LocalDiagnostics log, string? pairingCode = null, int port = 28791)
+    public TiltTraceBridgeHeartRateSource(LocalDiagnostics log, string? pairingCode = null, int port = WindowsRelayProtocol.Port)
     { _log = log; _port = port; PairingCode = pairingCode ?? GetOrCreatePairingCode(); _trust = new RelayTrustStore(null); }
 
     private static string GetOrCreatePairingCode()
@@ -95,15 +96,13 @@ public sealed class TiltTraceBridgeHeartRateSource : IHeartRateSource, IAsyncDis
             }
 
             // Use CSPRNG-backed generation.
-            var generated = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000);
-            var value = generated.ToString();
+            var value = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
             File.WriteAllText(path, value);
             return value;
         }
         catch
         {
-            var fallback = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000);
-            return fallback.ToString();
+            return RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
         }
     }
 

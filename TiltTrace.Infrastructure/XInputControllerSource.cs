@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Collections.Concurrent;
 using TiltTrace.Core;
 
 namespace TiltTrace.Infrastructure;
@@ -71,13 +70,13 @@ public sealed class XInputControllerSource : IControllerSource, IAsyncDisposable
                     var previousRy = NormalizeStick(previous.ThumbRY, 8689);
                     // Sum of both sticks' normalized travel per second, e.g. one stick moving 0.5
                     // in 0.0167 s gives about 30.
-                    var lSpeed = (Math.Sqrt(Math.Pow(currentLx - previousLx, 2) + Math.Pow(currentLy - previousLy, 2)) + Math.Sqrt(Math.Pow(currentRx - previousRx, 2) + Math.Pow(currentRy - previousRy, 2))) / delta;
+                    var stickSpeed = (Math.Sqrt(Math.Pow(currentLx - previousLx, 2) + Math.Pow(currentLy - previousLy, 2)) + Math.Sqrt(Math.Pow(currentRx - previousRx, 2) + Math.Pow(currentRy - previousRy, 2))) / delta;
                     var lt = gp.LeftTrigger / 255f;
                     var rt = gp.RightTrigger / 255f;
                     // Combined trigger travel as a fraction of full range per second.
                     var trigSpeed = (Math.Abs(gp.LeftTrigger - previous.LeftTrigger) + Math.Abs(gp.RightTrigger - previous.RightTrigger)) / 255.0 / delta;
                     _gestures?.Observe(gp.Buttons, clock.MonotonicTimestampNs);
-                    SampleReceived?.Invoke(this, new ControllerSample(sessionId, now, clock.MonotonicTimestampNs, currentLx, currentLy, currentRx, currentRy, lt, rt, gp.Buttons, lSpeed, trigSpeed));
+                    SampleReceived?.Invoke(this, new ControllerSample(sessionId, now, clock.MonotonicTimestampNs, currentLx, currentLy, currentRx, currentRy, lt, rt, gp.Buttons, stickSpeed, trigSpeed));
                     previous = gp;
                     previousTime = now;
                 }
