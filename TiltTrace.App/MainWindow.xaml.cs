@@ -579,7 +579,7 @@ public partial class MainWindow
         RecentSessions.ItemsSource = await _store.GetRecentAsync(8);
     }
 
-    private void Timeline_PaintSurface(object? sender, SkiaSharp.Views.Desktop.SKPaintSurfaceEventArgs e)
+    private void Timeline_PaintSurface(object? sender, SKPaintSurfaceEventArgs e)
     {
         var canvas = e.Surface.Canvas;
         canvas.Clear(SKColor.Parse("#121528"));

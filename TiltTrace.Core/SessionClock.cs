@@ -18,7 +18,7 @@ public sealed class SessionClock : ISessionClock
 {
     private readonly long _start = Stopwatch.GetTimestamp();
     public DateTimeOffset OriginUtc { get; } = DateTimeOffset.UtcNow;
-    public long MonotonicTimestampNs => (long)(Stopwatch.GetElapsedTime(_start).Ticks * 100L);
+    public long MonotonicTimestampNs => Stopwatch.GetElapsedTime(_start).Ticks * 100L;
     public double ElapsedSeconds => MonotonicTimestampNs / 1_000_000_000d;
 }
 
